@@ -103,8 +103,8 @@ namespace StreetViewMapper
                             // Moves the bases past everything read so far, so the next object's
                             // 1-based OBJ numbers map back to its own lists starting at 0. With 8
                             // v lines read so far, a face index of 9 becomes 0.
-                            a = e;
-                            b = g;
+                            a = g;
+                            b = e;
                             c = d;
                             tva += o.vertex.Length / 3;
                             tvt += o.texture.Length / 2;
