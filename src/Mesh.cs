@@ -117,7 +117,7 @@ namespace StreetViewMapper
                         }
 
                         o = new Object3D();
-                        sa = s.Split(new char[] { ' ', '\t' });
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         o.name = sa[1];
                         o.faceType = Object3D.FaceType.Points;
                         System.Diagnostics.Trace.WriteLine(String.Format("\tLoading: {0}", o.name));
@@ -135,32 +135,32 @@ namespace StreetViewMapper
                     }
                     else if (s[0] == 'v' && s[1] == 't')
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
-                        texture.Add(Single.Parse(sa[1]));
-                        texture.Add(Single.Parse(sa[2]));
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        texture.Add(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture));
+                        texture.Add(Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture));
                         // e counts texture lines and g counts position lines, so the bases above
                         // stay matched to the right kind of line.
                         e++;
                     }
                     else if (s[0] == 'v' && s[1] == 'n')
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
-                        normal.Add(Single.Parse(sa[1]));
-                        normal.Add(Single.Parse(sa[2]));
-                        normal.Add(Single.Parse(sa[3]));
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        normal.Add(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture));
+                        normal.Add(Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture));
+                        normal.Add(Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture));
                         d++;
                     }
                     else if (s[0] == 'v')
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
-                        vertex.Add(Single.Parse(sa[1]));
-                        vertex.Add(Single.Parse(sa[2]));
-                        vertex.Add(Single.Parse(sa[3]));
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        vertex.Add(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture));
+                        vertex.Add(Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture));
+                        vertex.Add(Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture));
                         g++;
                     }
                     else if (s[0] == 'f')
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         // i is the corner count. sa[0] is "f", so the corners are sa[1] to sa[i].
                         for (int i = sa.Length - 1, k = 0; k < i; k++)
                         {
@@ -231,7 +231,7 @@ namespace StreetViewMapper
                     }
                     else if (s[0] == 'm' && s.StartsWith("mtllib", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         if (sa.Length > 1)
                         {
                             // The library path is taken relative to the OBJ file's folder, and
@@ -244,7 +244,7 @@ namespace StreetViewMapper
                     {
                         if (s.StartsWith("usemtl", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            sa = s.Split(new char[] { ' ', '\t' });
+                            sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                             if (sa.Length > 1)
                             {
                                 string mtlname = sa[1];
@@ -304,18 +304,18 @@ namespace StreetViewMapper
                         }
 
                         b = new Material();
-                        sa = s.Split(new char[] { ' ', '\t' });
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         b.name = sa[1];
                         System.Diagnostics.Trace.WriteLine(String.Format("\t\tLoading material: {0}", b.name));
                     }
                     else if (s.StartsWith("Kd", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
-                        b.diffuseColor = new Vector4(Single.Parse(sa[1]), Single.Parse(sa[2]), Single.Parse(sa[3]), 1.0f);
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        b.diffuseColor = new Vector4(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture), Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture), Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture), 1.0f);
                     }
                     else if (s.StartsWith("map_Kd", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        sa = s.Split(new char[] { ' ', '\t' });
+                        sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         b.textureFileName = System.IO.Path.GetDirectoryName(filename) + "\\" + sa[1];
                         b.materialType = Material.MaterialType.Texture;
                     }

@@ -39,7 +39,7 @@ namespace StreetViewMapper.Tests
                 }
                 bitmap.Save(Path.Combine(folder, "picture.png"), System.Drawing.Imaging.ImageFormat.Png);
             }
-            Write("scene.mtl", "newmtl red\nKd 1 0 0\n\nnewmtl picture\nmap_Kd picture.png\n");
+            Write("scene.mtl", "newmtl red\nKd 1.0  0 0\n\nnewmtl picture\nmap_Kd picture.png\n");
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace StreetViewMapper.Tests
             Mesh mesh = new Mesh();
             mesh.Init(Write("shapes.obj",
                 "# shapes\n" +
-                "o line\nv 0 0 0\nv 3 4 0\nf 1 2\n" +
+                "o line\nv 0 0 0\nv 3  4 0\nf 1 2 \n" +
                 "o square\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvn 0 0 1\nf 3//1 4//1 5//1\nf 3//1 5//1 6//1\n" +
                 "o quad\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 7 8 9 10\n" +
                 "o dots\nv 5 6 7\nv 8 9 10\n"));
@@ -90,30 +90,41 @@ namespace StreetViewMapper.Tests
         public void Init_ReadsMaterialLibrariesAndUsesTheNamedMaterial()
         {
             WriteMaterials();
-            using (Gl.Window())
+            // A culture with a decimal comma, and doubled spaces in the usemtl and Kd lines.
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("it-IT");
+            try
             {
-                Mesh mesh = new Mesh();
-                mesh.Init(Write("scene.obj",
-                    "mtllib scene.mtl\n" +
-                    "o a\nusemtl red\nv 0 0 0\n" +
-                    "o b\nusemtl picture\nv 0 0 0\n" +
-                    "o c\nusemtl missing\nv 0 0 0\n"));
+                using (Gl.Window())
+                {
+                    Mesh mesh = new Mesh();
+                    mesh.Init(Write("scene.obj",
+                        "mtllib scene.mtl\n" +
+                        "o a\nusemtl  red\nv 0.5 0 0\n" +
+                        "o b\nusemtl picture\nv 0 0 0\n" +
+                        "o c\nusemtl missing\nv 0 0 0\n"));
 
-                Assert.Equal(2, mesh.materials.Count);
-                Material red = mesh.objects[0].material;
-                Assert.Same(mesh.materials["red"], red);
-                Assert.Equal(Material.MaterialType.Diffuse, red.materialType);
-                Assert.Equal(new OpenTK.Vector4(1, 0, 0, 1), red.diffuseColor);
+                    Assert.Equal(2, mesh.materials.Count);
+                    Material red = mesh.objects[0].material;
+                    Assert.Same(mesh.materials["red"], red);
+                    Assert.Equal(new float[] { 0.5f, 0, 0 }, mesh.objects[0].vertex);
+                    Assert.Equal(Material.MaterialType.Diffuse, red.materialType);
+                    Assert.Equal(new OpenTK.Vector4(1, 0, 0, 1), red.diffuseColor);
 
-                Material picture = mesh.objects[1].material;
-                Assert.Same(mesh.materials["picture"], picture);
-                Assert.Equal(Material.MaterialType.Texture, picture.materialType);
-                Assert.Equal(new OpenTK.Vector4(1, 1, 1, 1), picture.diffuseColor);
-                Assert.EndsWith("picture.png", picture.textureFileName);
+                    Material picture = mesh.objects[1].material;
+                    Assert.Same(mesh.materials["picture"], picture);
+                    Assert.Equal(Material.MaterialType.Texture, picture.materialType);
+                    Assert.Equal(new OpenTK.Vector4(1, 1, 1, 1), picture.diffuseColor);
+                    Assert.EndsWith("picture.png", picture.textureFileName);
 
-                Material missing = mesh.objects[2].material;
-                Assert.Null(missing.name);
-                Assert.Equal(Material.MaterialType.Diffuse, missing.materialType);
+                    Material missing = mesh.objects[2].material;
+                    Assert.Null(missing.name);
+                    Assert.Equal(Material.MaterialType.Diffuse, missing.materialType);
+                }
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
