@@ -55,10 +55,11 @@ namespace StreetViewMapper
                 List<float> realnormal = null;
                 List<float> realtexture = null;
                 List<int> indices = null;
-                // a, b and c are the 1-based OBJ numbers of the first position, texture and normal
-                // of the current object. e, g and d count the lines read so far. OBJ numbering is
-                // global across the file, while the lists here restart for each object.
-                int a = 1, b = 1, c = 1, d = 1, e = 1, g = 1, idx = 0;
+                // The bases are the 1-based OBJ numbers of the first position, texture and normal
+                // of the current object, and the next numbers are those of the next line of each
+                // kind. OBJ numbering is global across the file, while the lists here restart for
+                // each object.
+                int vertexBase = 1, textureBase = 1, normalBase = 1, nextNormal = 1, nextTexture = 1, nextVertex = 1, idx = 0;
                 int tva = 0, tvt = 0, tvn = 0;
                 Dictionary<UniqueVertexIndex, int> indexPool = new Dictionary<UniqueVertexIndex, int>();
                 // The loop runs one extra time after end of file while an object is pending, so
@@ -103,9 +104,9 @@ namespace StreetViewMapper
                             // Moves the bases past everything read so far, so the next object's
                             // 1-based OBJ numbers map back to its own lists starting at 0. With 8
                             // v lines read so far, a face index of 9 becomes 0.
-                            a = g;
-                            b = e;
-                            c = d;
+                            vertexBase = nextVertex;
+                            textureBase = nextTexture;
+                            normalBase = nextNormal;
                             tva += o.vertex.Length / 3;
                             tvt += o.texture.Length / 2;
                             tvn += o.normal.Length / 3;
@@ -138,9 +139,7 @@ namespace StreetViewMapper
                         sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         texture.Add(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture));
                         texture.Add(Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture));
-                        // e counts texture lines and g counts position lines, so the bases above
-                        // stay matched to the right kind of line.
-                        e++;
+                        nextTexture++;
                     }
                     else if (s[0] == 'v' && s[1] == 'n')
                     {
@@ -148,7 +147,7 @@ namespace StreetViewMapper
                         normal.Add(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture));
                         normal.Add(Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture));
                         normal.Add(Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture));
-                        d++;
+                        nextNormal++;
                     }
                     else if (s[0] == 'v')
                     {
@@ -156,7 +155,7 @@ namespace StreetViewMapper
                         vertex.Add(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture));
                         vertex.Add(Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture));
                         vertex.Add(Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture));
-                        g++;
+                        nextVertex++;
                     }
                     else if (s[0] == 'f')
                     {
@@ -164,29 +163,29 @@ namespace StreetViewMapper
                         // i is the corner count. sa[0] is "f", so the corners are sa[1] to sa[i].
                         for (int i = sa.Length - 1, k = 0; k < i; k++)
                         {
-                            int n = 0, m = 0;
+                            int textureNumber = 0, normalNumber = 0;
                             isa = sa[k + 1].Split(new char[] { '/' });
                             // Handles the "v", "v/t", "v//n" and "v/t/n" forms. An empty middle
                             // field means there is no texture.
                             bool hasTexture = (isa.Length > 1) && (isa[1].Trim().Length > 0);
                             bool hasNormal = (isa.Length > 2) && (isa[2].Trim().Length > 0);
-                            int pi = Int32.Parse(isa[0]);
+                            int vertexNumber = Int32.Parse(isa[0]);
                             if (hasTexture)
                             {
-                                n = Int32.Parse(isa[1]);
+                                textureNumber = Int32.Parse(isa[1]);
                             }
                             if (hasNormal)
                             {
-                                m = Int32.Parse(isa[2]);
+                                normalNumber = Int32.Parse(isa[2]);
                             }
 
                             // Normalizzazione dell'indice
-                            int vi = pi - a;
-                            int ti = n - b;
-                            int ni = m - c;
+                            int vi = vertexNumber - vertexBase;
+                            int ti = textureNumber - textureBase;
+                            int ni = normalNumber - normalBase;
 
-                            // When a corner has no texture, ti is -b and is never read, because
-                            // the guard skips the lookup.
+                            // When a corner has no texture, ti is -textureBase and is never read,
+                            // because the guard skips the lookup.
                             UniqueVertexIndex uvi = new UniqueVertexIndex(vi, ti, ni, hasTexture ? texture[2 * ti] : 0.0f, hasTexture ? texture[2 * ti + 1] : 0.0f);
 
                             // Indice riscritto
@@ -273,29 +272,29 @@ namespace StreetViewMapper
             {
                 string s = "";
                 string[] sa;
-                Material b = null;
-                while ((s = f.ReadLine()) != null || b != null)
+                Material material = null;
+                while ((s = f.ReadLine()) != null || material != null)
                 {
                     // As in the OBJ reader, a null line or the next newmtl line closes the current
                     // material, and the loop runs once more after end of file to store the last
                     // one.
                     if (s == null || s.StartsWith("newmtl", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (b != null)
+                        if (material != null)
                         {
-                            switch (b.materialType)
+                            switch (material.materialType)
                             {
                                 case Material.MaterialType.Diffuse:
-                                    System.Diagnostics.Trace.WriteLine(String.Format("\t\t\tDiffuse  : {0}, {1}, {2}", b.diffuseColor.X, b.diffuseColor.Y, b.diffuseColor.Z));
+                                    System.Diagnostics.Trace.WriteLine(String.Format("\t\t\tDiffuse  : {0}, {1}, {2}", material.diffuseColor.X, material.diffuseColor.Y, material.diffuseColor.Z));
                                     break;
                                 case Material.MaterialType.Texture:
-                                    System.Diagnostics.Trace.WriteLine(String.Format("\t\t\tTexture  : {0} ({1})", b.name, b.textureFileName));
+                                    System.Diagnostics.Trace.WriteLine(String.Format("\t\t\tTexture  : {0} ({1})", material.name, material.textureFileName));
                                     break;
                             }
                             // Init runs once, after every property line of this material has been
                             // read.
-                            b.Init();
-                            materials.Add(b.name, b);
+                            material.Init();
+                            materials.Add(material.name, material);
                         }
 
                         if (s == null)
@@ -303,21 +302,21 @@ namespace StreetViewMapper
                             break;
                         }
 
-                        b = new Material();
+                        material = new Material();
                         sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                        b.name = sa[1];
-                        System.Diagnostics.Trace.WriteLine(String.Format("\t\tLoading material: {0}", b.name));
+                        material.name = sa[1];
+                        System.Diagnostics.Trace.WriteLine(String.Format("\t\tLoading material: {0}", material.name));
                     }
                     else if (s.StartsWith("Kd", StringComparison.InvariantCultureIgnoreCase))
                     {
                         sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                        b.diffuseColor = new Vector4(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture), Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture), Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture), 1.0f);
+                        material.diffuseColor = new Vector4(Single.Parse(sa[1], System.Globalization.CultureInfo.InvariantCulture), Single.Parse(sa[2], System.Globalization.CultureInfo.InvariantCulture), Single.Parse(sa[3], System.Globalization.CultureInfo.InvariantCulture), 1.0f);
                     }
                     else if (s.StartsWith("map_Kd", StringComparison.InvariantCultureIgnoreCase))
                     {
                         sa = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                        b.textureFileName = System.IO.Path.GetDirectoryName(filename) + "\\" + sa[1];
-                        b.materialType = Material.MaterialType.Texture;
+                        material.textureFileName = System.IO.Path.GetDirectoryName(filename) + "\\" + sa[1];
+                        material.materialType = Material.MaterialType.Texture;
                     }
                 }
             }            
