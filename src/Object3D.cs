@@ -143,8 +143,7 @@ namespace StreetViewMapper
             GL.EnableClientState(EnableCap.VertexArray);
             GL.VertexPointer(3, VertexPointerType.Float, 0, vertex);
 
-            BeginMode drawMode = BeginMode.Lines;
-            GL.DrawElements(drawMode, indices.Length, DrawElementsType.UnsignedInt, indices);
+            GL.DrawElements(BeginMode.Lines, indices.Length, DrawElementsType.UnsignedInt, indices);
 
             GL.DisableClientState(EnableCap.VertexArray);
         }
